@@ -1,0 +1,13 @@
+namespace BrimerelFisher.Licensing.FlexNet
+{
+    /// <summary>
+    /// Raised when an activation repair fails.
+    /// </summary>
+    public class ActivationRepairException : FlexNetException
+    {
+        public ActivationRepairException(string message)
+            : base(message)
+        {
+        }
+    }
+}
