@@ -30,7 +30,7 @@ namespace BrimerelFisher.Licensing
         public void CheckOut(int quantity = 1)
         {
             ReturnValue ret = FlexNet.Feature.CheckOut(Name, Version, quantity);
-            if (ret != ReturnValue.FNP_OK)
+            if (ret != ReturnValue.Success)
             {
                 throw new ApiErrorException(ret);
             }

@@ -40,7 +40,7 @@ namespace BrimerelFisher.Licensing.FlexNet
 
                 // Codes meaning the service is already fine are not logged; any other code is
                 // logged as information.
-                if (logger != null && lastError != InstallationCode.Ok && 
+                if (logger != null && lastError != InstallationCode.NoExtendedInfo && 
                     lastError != InstallationCode.AcceptableVersionInstalled && 
                     lastError != InstallationCode.NoUpgradeRequired)
                 {
@@ -66,7 +66,7 @@ namespace BrimerelFisher.Licensing.FlexNet
                 throw new InstallException(lastError);
             }
 
-            if (logger != null && lastError != InstallationCode.Ok)
+            if (logger != null && lastError != InstallationCode.NoExtendedInfo)
             {
                 logger.LogInformation("Activation Service UnInstallation: " + EnumToMessageConverter.ToMessage(lastError, false));
             }

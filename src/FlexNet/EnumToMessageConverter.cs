@@ -9,7 +9,7 @@ namespace BrimerelFisher.Licensing.FlexNet
     /// </summary>
     internal static class EnumToMessageConverter
     {
-        public static string ToMessage(Enum enumValue, bool isErrorMessage)
+        public static string ToMessage(this Enum enumValue, bool isErrorMessage = true)
         {
             ResourceManager resources = Properties.Resources.ResourceManager;
             // Resource key is TypeName_ValueName, e.g. TransactionError_Success.

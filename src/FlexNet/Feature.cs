@@ -60,7 +60,7 @@ namespace BrimerelFisher.Licensing.FlexNet
         public static void InitializeHandle()
         {
             var results = FNP_InitHandle();
-            if (results != ReturnValue.OK)
+            if (results != ReturnValue.Success)
             {
                 throw new ApiErrorException(results);
             }
@@ -69,7 +69,7 @@ namespace BrimerelFisher.Licensing.FlexNet
         public static void CreateJob()
         {
             var results = FNP_CreateJob();
-            if (results != ReturnValue.OK)
+            if (results != ReturnValue.Success)
             {
                 throw new ApiErrorException(results);
             }
@@ -79,7 +79,7 @@ namespace BrimerelFisher.Licensing.FlexNet
         {
             // The license path attribute is set to the current directory.
             var results = FNP_SetAttr(".");
-            if (results != ReturnValue.OK)
+            if (results != ReturnValue.Success)
             {
                 throw new ApiErrorException(results);
             }
@@ -115,7 +115,7 @@ namespace BrimerelFisher.Licensing.FlexNet
         {
             // Checkin failures throw, unlike checkout.
             var results = FNP_checkin(feature);
-            if (results != ReturnValue.OK)
+            if (results != ReturnValue.Success)
             {
                 throw new ApiErrorException(results);
             }

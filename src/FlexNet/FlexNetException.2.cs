@@ -8,12 +8,8 @@ namespace BrimerelFisher.Licensing.FlexNet
     /// Licensing XL exceptions.
     /// </summary>
     [Serializable]
-    public class FlexNetException : Exception
+    public partial class FlexNetException : Exception
     {
-        public FlexNetException()
-        {
-        }
-
         /// <summary>
         /// Initializes a generic Licensing XL failure.
         /// </summary>
@@ -48,21 +44,6 @@ namespace BrimerelFisher.Licensing.FlexNet
                 DefaultFailureType = attr.FailureType;
                 RecoveryAction = attr.RecoveryAction;
             }
-        }
-
-        public FlexNetException(string message)
-            : base(message)
-        {
-        }
-
-        /// <summary>
-        /// Initializes a generic Licensing XL failure.
-        /// </summary>
-        /// <param name="message">Error string value passed as message.</param>
-        /// <param name="innerException">Inner exception.</param>
-        public FlexNetException(string message, Exception innerException)
-            : base(message, innerException)
-        {
         }
 
         /// <summary>

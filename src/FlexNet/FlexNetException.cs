@@ -2,7 +2,7 @@ using System;
 
 namespace BrimerelFisher.Licensing.FlexNet
 {
-    public class FlexNetException : Exception
+    public partial class FlexNetException : Exception
     {
         public FlexNetException()
         {
@@ -13,21 +13,8 @@ namespace BrimerelFisher.Licensing.FlexNet
         {
         }
 
-        /// <summary>
-        /// Message is looked up from the enum value through EnumToMessageConverter.
-        /// </summary>
-        public FlexNetException(Enum errorEnumValue)
-            : base(GetMessageFromEnumValue(errorEnumValue))
-        {
-        }
-
         public FlexNetException(string message, Exception innerException)
             : base(message, innerException)
-        {
-        }
-
-        public FlexNetException(Enum errorEnumValue, Exception innerException)
-            : base(GetMessageFromEnumValue(errorEnumValue), innerException)
         {
         }
 
