@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -42,6 +44,31 @@ namespace BrimerelFisher.Licensing.Tests
 			return "<BrimerelTrialLicense><DataDictionary><Entry><Key>PUBLISHER_DEFINED_DURATION</Key><Value>" + durationSeconds
 				+ "</Value></Entry></DataDictionary><FulfillmentDictionary><Entry><Key>ProductId</Key><Value>" + productId
 				+ "</Value></Entry>" + features + "</FulfillmentDictionary></BrimerelTrialLicense>";
+		}
+
+		/// <summary>
+		/// Writes a fulfilment record into the stand-in's trusted storage, as a licence server grant
+		/// would leave it there.
+		/// </summary>
+		protected void AddRecord(string fulfillmentId, uint fulfillmentType, string productId, string expiry, params string[] featureLines)
+		{
+			var fields = new[] { "record", fulfillmentId, fulfillmentType.ToString(), productId, "", "", expiry, "0", Dns.GetHostName() };
+			File.AppendAllText(StoragePath, string.Join("\t", fields.Concat(featureLines)) + "\n");
+		}
+
+		/// <summary>
+		/// Rewrites the record of a fulfilment id in the trusted storage: field 8 is the host.
+		/// </summary>
+		protected void EditRecord(string fulfillmentId, int field, string value)
+		{
+			var lines = File.ReadAllLines(StoragePath).Select(line =>
+			{
+				var fields = line.Split('\t');
+				if (fields[0] == "record" && fields[1] == fulfillmentId)
+					fields[field] = value;
+				return string.Join("\t", fields);
+			});
+			File.WriteAllLines(StoragePath, lines.ToArray());
 		}
 
 		public void Dispose()
