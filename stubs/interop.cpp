@@ -3,7 +3,6 @@
 // composite requests, posts them to the licence server over plain HTTP and processes the answers.
 // It holds no publisher key, so it can verify no grant: no response creates, repairs or removes a
 // licence. Only the functions the C# library reaches are here.
-#include <arpa/inet.h>
 #include <fcntl.h>
 #include <netdb.h>
 #include <poll.h>
@@ -67,7 +66,7 @@ const char *const RequestAttributeNames[] = {"", "RightsIdType", "RightsIdValue"
 	"Count", "ExpirationType", "ExpirationValue"};
 const char *const ResponseActionNames[] = {"", "Configure", "Create", "Delete", "Modify", "Repair",
 	"ActivateDeny", "ReturnDeny", "RepairDeny"};
-const int ResponseCreate = 2, ResponseRepair = 5, ResponseActivateDeny = 6;
+const int ResponseCreate = 2, ResponseRepair = 5;
 const int ReturnAction = 2, FulfillmentIdAttribute = 3;
 const int ResponseFulfillmentIdAttribute = 1, ResponseReasonAttribute = 3;
 

@@ -27,7 +27,10 @@ namespace BrimerelFisher.Licensing.Tests
 			manager.ActivateTrialLicense(TrialAsr("XCALI-DEMO", 86400));
 			var builtIn = manager.GetProductLicense("XCALI-BRIMEREL");
 			File.AppendAllText(StoragePath, "record\tdamaged\n");
+			Assert.Contains("XCALI-DEMO", manager.GenerateActivationRequest("XCALI-DEMO", "AC-1"));
+			Assert.DoesNotContain("damaged", File.ReadAllText(StoragePath));
 
+			File.AppendAllText(StoragePath, "record\tdamaged\n");
 			manager.RepairTrustedStorage();
 			Assert.DoesNotContain("damaged", File.ReadAllText(StoragePath));
 			Assert.Equal(builtIn, manager.GetProductLicense("XCALI-BRIMEREL"));
