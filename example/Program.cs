@@ -51,7 +51,7 @@ internal static class Program
 
             if (args.Length >= 3)
             {
-                manager.StatusUpdate += (sender, e) => Console.WriteLine("Status: {0}", e.NewStatusDescription);
+                manager.StatusUpdate += (sender, e) => Console.WriteLine("Progress: {0}", e.NewStatusDescription);
                 try
                 {
                     manager.ActivateOnline(args[args.Length - 2], args[args.Length - 1]);
