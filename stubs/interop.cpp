@@ -281,6 +281,8 @@ private:
 };
 
 // ---- Host, time and ids ----
+const char *const RecordTimeFormat = "%Y-%m-%d %H:%M:%S";  // a local date-time that DateTime.Parse reads
+
 string hostName()
 {
 	char buffer[256] = {0};
@@ -293,7 +295,7 @@ string formatTime(time_t t)
 	char buffer[32];
 	struct tm local;
 	localtime_r(&t, &local);
-	strftime(buffer, sizeof buffer, "%Y-%m-%d %H:%M:%S", &local);
+	strftime(buffer, sizeof buffer, RecordTimeFormat, &local);
 	return buffer;
 }
 
@@ -329,7 +331,7 @@ struct Record {
 	bool expired(time_t now) const
 	{
 		time_t at;
-		return expiry != "permanent" && parseTime(expiry, "%Y-%m-%d %H:%M:%S", at) && at <= now;
+		return expiry != "permanent" && parseTime(expiry, RecordTimeFormat, at) && at <= now;
 	}
 };
 
@@ -432,7 +434,7 @@ bool readLine(Storage &storage, const string &line)
 	}
 	time_t at;
 	if (fields[0] == "record" && fields.size() >= 9 && parseNumber(fields[2], number) && number >= 0
-		&& (fields[6] == "permanent" || parseTime(fields[6], "%Y-%m-%d %H:%M:%S", at))
+		&& (fields[6] == "permanent" || parseTime(fields[6], RecordTimeFormat, at))
 		&& (fields[7] == "0" || fields[7] == "1")) {
 		Record r;
 		r.fulfillmentId = fields[1];
