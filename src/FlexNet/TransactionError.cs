@@ -42,7 +42,7 @@ namespace BrimerelFisher.Licensing.FlexNet
 		UnexpectedFailure = 51207,
 
 		[Description("Invalid fulfillment record XML.")]
-		InvalidFulfillmentXml = 15208,
+		InvalidFulfillmentXml = 51208,
 
 		[Description("Response processing error.")]
 		ResponseProcessingError = 51300,

@@ -53,6 +53,8 @@ namespace BrimerelFisher.Licensing.Tests
 			var unknown = new FlexNetException((ReturnValue)99);
 			Assert.Equal("An unhandled error has occurred (99)", unknown.Message);
 			Assert.Equal((ReturnValue)99, unknown.EnumValue);
+			// The native library reports an invalid fulfillment record XML as 51208.
+			Assert.Equal("Invalid fulfillment record XML.", new FlexNetException((TransactionError)51208).Message);
 		}
 	}
 }
