@@ -260,8 +260,7 @@ namespace BrimerelFisher.Licensing
             {
                 using (ActivationReturn activation = CreateActivationReturn(licSpec, productLicense))
                 {
-                    string request = activation.CreateRequest();
-                    return request;
+                    return activation.CreateRequest();
                 }
             }
         }

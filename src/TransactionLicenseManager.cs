@@ -728,7 +728,7 @@ namespace BrimerelFisher.Licensing
 
     public ProductLicense ActivateOnline(string productId, string activationCode)
     {
-      return ActivateOnline(productId, activationCode, (ActivatingUserInfo)null);
+      return ActivateOnline(productId, activationCode, null);
     }
 
     public ProductLicense ActivateOnline(string productId, string activationCode, string name, string email, string company)

@@ -110,8 +110,7 @@ namespace BrimerelFisher.Licensing.FlexNet
             }
             // Reads the request XML as a null-terminated ANSI string; this wrapper does not free
             // the native buffer.
-            string reqXmlStr = Marshal.PtrToStringAnsi(reqXmlPtr);
-            return reqXmlStr;
+            return Marshal.PtrToStringAnsi(reqXmlPtr);
         }
     }
 }

@@ -111,8 +111,7 @@ namespace BrimerelFisher.Licensing.FlexNet
                 throw new CreateRequestException(CommonLibrary.GetLastErrorDescription());
             }
             // Copies the request XML as ANSI text; the native buffer is not freed here.
-            string reqXmlStr = Marshal.PtrToStringAnsi(reqXmlPtr);
-            return reqXmlStr;
+            return Marshal.PtrToStringAnsi(reqXmlPtr);
         }
 
         public void CancelRequest()

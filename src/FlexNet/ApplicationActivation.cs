@@ -155,8 +155,7 @@ namespace BrimerelFisher.Licensing.FlexNet
             // The response data is read from the common library handle, not from the activation
             // object.
             var productHandle = GetProductHandle(_appHandle);
-            var info = new ProductLicenseSpecification(CommonLibrary, productHandle);
-            return info;
+            return new ProductLicenseSpecification(CommonLibrary, productHandle);
         }
 
         /// <summary>

@@ -16,7 +16,7 @@ namespace BrimerelFisher.Licensing.FlexNet
         /// <param name="enumValue">Enumerated value passed as message.</param>
         public FlexNetException(Enum enumValue)
             : base((enumValue is Enum)
-                ? ((Enum)enumValue).ToMessage()
+                ? enumValue.ToMessage()
                 : "")
         {
             if (null == enumValue)
@@ -53,7 +53,7 @@ namespace BrimerelFisher.Licensing.FlexNet
         /// <param name="innerException">Inner exception.</param>
         public FlexNetException(Enum enumValue, Exception innerException)
             : base((enumValue is Enum)
-                ? ((Enum)enumValue).ToMessage()
+                ? enumValue.ToMessage()
                 : "", innerException)
         {
             if (null == enumValue)

@@ -197,9 +197,7 @@ namespace BrimerelFisher.Licensing.FlexNet
                 throw new TransactionException("Unable to get response XML.");
             }
 
-            var requestXmlAsString = Marshal.PtrToStringAnsi(requestXml);
-
-            return requestXmlAsString;
+            return Marshal.PtrToStringAnsi(requestXml);
         }
     }
 }
