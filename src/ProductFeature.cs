@@ -24,7 +24,7 @@ namespace BrimerelFisher.Licensing
         }
 
         /// <summary>
-        /// Any result other than FNP_OK is raised as ApiErrorException, so a failed checkout never
+        /// Any result other than Success is raised as ApiErrorException, so a failed checkout never
         /// passes silently.
         /// </summary>
         public void CheckOut(int quantity = 1)

@@ -305,7 +305,7 @@ namespace BrimerelFisher.Licensing
             }
             else
             {
-                bool getComma = true;
+                bool isFirstFlag = true;
 
                 sb.Append("**BROKEN**");
 
@@ -313,24 +313,24 @@ namespace BrimerelFisher.Licensing
                 {
                     sb.Append("RESTORE");
 
-                    getComma = false;
+                    isFirstFlag = false;
                 }
 
                 if ((TrustFlags & TrustFlags.TrustHost) != TrustFlags.TrustHost)
                 {
-                    if (!getComma)
+                    if (!isFirstFlag)
                     {
                         sb.Append(", ");
                     }
 
                     sb.Append("HOST");
 
-                    getComma = false;
+                    isFirstFlag = false;
                 }
 
                 if ((TrustFlags & TrustFlags.TrustTime) != TrustFlags.TrustTime)
                 {
-                    if (!getComma)
+                    if (!isFirstFlag)
                     {
                         sb.Append(", ");
                     }

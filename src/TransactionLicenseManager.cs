@@ -143,11 +143,11 @@ namespace BrimerelFisher.Licensing
         // The CompareExchange with null/null is an atomic read of the delegate. Handlers added or
         // removed on another thread therefore cannot produce a null between the check and the
         // call.
-        var previousStatus = Interlocked.CompareExchange(ref StatusUpdate, null, null);
-        if(previousStatus != null)
+        var statusUpdate = Interlocked.CompareExchange(ref StatusUpdate, null, null);
+        if(statusUpdate != null)
         {
           var e = new StatusCallbackEventArgs(oldStatus, newStatus);
-          previousStatus(this, e);
+          statusUpdate(this, e);
 
           // Any handler can cancel the native request by setting Cancel on the shared event args.
           if(e.Cancel)
@@ -1014,8 +1014,8 @@ namespace BrimerelFisher.Licensing
     {
       var stringBuilder = new StringBuilder();
 
-      string normalizedStirng = value.Normalize(System.Text.NormalizationForm.FormD);
-      foreach(var c in normalizedStirng)
+      string normalizedString = value.Normalize(System.Text.NormalizationForm.FormD);
+      foreach(var c in normalizedString)
       {
         var unicodeCategory = System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c);
         if(unicodeCategory != System.Globalization.UnicodeCategory.NonSpacingMark)

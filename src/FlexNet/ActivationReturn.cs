@@ -32,7 +32,7 @@ namespace BrimerelFisher.Licensing.FlexNet
         private static extern uint flxActAppReturnReqSet(IntPtr returnHandle, out IntPtr xmlString);
 
         [DllImport("BrimerelFisher.Licensing.Interop.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        private static extern void flxActAppReturnFRIdSet(IntPtr returnHanlde, string fulfillmentId);
+        private static extern void flxActAppReturnFRIdSet(IntPtr returnHandle, string fulfillmentId);
 
         [DllImport("BrimerelFisher.Licensing.Interop.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern bool flxActAppReturnCancel(IntPtr returnHandle);

@@ -57,11 +57,11 @@ namespace BrimerelFisher.Licensing.FlexNet
 
         public static void UnInstall(string companyName, string productName, ILoggerFacade logger = null)
         {
-            bool isInstalled = FnpActSvcUninstallWin(companyName, productName) == Success;
+            bool isUninstalled = FnpActSvcUninstallWin(companyName, productName) == Success;
             InstallationCode lastError = FnpActSvcGetLastErrorWin();
 
             // Unlike Install, any failed uninstall throws whatever the code is.
-            if (!isInstalled)
+            if (!isUninstalled)
             {
                 throw new InstallException(lastError);
             }

@@ -55,7 +55,7 @@ namespace BrimerelFisher.Licensing.FlexNet
         }
 
         /// <summary>
-        /// Initialization and job setup throw ApiErrorException on any result other than OK.
+        /// Initialization and job setup throw ApiErrorException on any result other than Success.
         /// </summary>
         public static void InitializeHandle()
         {

@@ -166,7 +166,7 @@ namespace BrimerelFisher.Licensing.FlexNet
             }
             else
             {
-                bool getComma = true;
+                bool isFirstFlag = true;
 
                 sb.Append("**BROKEN**");
 
@@ -174,31 +174,31 @@ namespace BrimerelFisher.Licensing.FlexNet
                 {
                     sb.Append("RESTORE");
 
-                    getComma = false;
+                    isFirstFlag = false;
                 }
 
                 if ((tf & TrustFlags.TrustHost) != TrustFlags.TrustHost)
                 {
-                    if (!getComma)
+                    if (!isFirstFlag)
                     {
                         sb.Append(", ");
                     }
 
                     sb.Append("HOST");
 
-                    getComma = false;
+                    isFirstFlag = false;
                 }
 
                 if ((tf & TrustFlags.TrustTime) != TrustFlags.TrustTime)
                 {
-                    if (!getComma)
+                    if (!isFirstFlag)
                     {
                         sb.Append(", ");
                     }
 
                     sb.Append("TIME");
 
-                    getComma = false;
+                    isFirstFlag = false;
                 }
 
                 sb.AppendLine();
