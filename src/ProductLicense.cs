@@ -343,7 +343,7 @@ namespace BrimerelFisher.Licensing
 
             var ft = FulfillmentType;
 
-            if ((uint)ft > 7)
+            if (ft > FulfillmentType.PublisherOverdraftActivation)
             {
                 ft = FulfillmentType.Unknown;
             }

@@ -40,7 +40,7 @@ namespace BrimerelFisher.Licensing.FlexNet
             // The native call returns zero on failure; the handle is only stored after success, so
             // a failed create leaves Handle zero and Dispose does nothing.
             uint result = flxActAppRepairCreate(CommonLibrary.Handle, out var handle);
-            if (result == 0)
+            if (result == CommonLibrary.FlexFalse)
             {
                 throw new CreateActRepairException(appLibrary.GetLastErrorDescription());
             }
@@ -71,7 +71,7 @@ namespace BrimerelFisher.Licensing.FlexNet
             // The error filled by the send call is replaced below by the library's last error,
             // which is what the exception reports.
             uint result = flxActAppRepairSend(Handle, out var error);
-            if (result == 0)
+            if (result == CommonLibrary.FlexFalse)
             {
                 error = CommonLibrary.GetLastError();
                 // Operations errors carry their detail in a separate description, so they are
@@ -94,17 +94,17 @@ namespace BrimerelFisher.Licensing.FlexNet
             uint isConfig;
             // isConfig is a native flag; any nonzero value means true.
             uint result = flxActAppRepairRespProcess(Handle, response, out isConfig);
-            if (result == 0)
+            if (result == CommonLibrary.FlexFalse)
             {
                 throw new ProcessResponseException(CommonLibrary.GetLastErrorDescription());
             }
-            return isConfig != 0;
+            return isConfig != CommonLibrary.FlexFalse;
         }
 
         public string CreateRequest()
         {
             uint result = flxActAppRepairReqSet(Handle, out var reqXmlPtr);
-            if (result == 0)
+            if (result == CommonLibrary.FlexFalse)
             {
                 throw new CreateRequestException(CommonLibrary.GetLastErrorDescription());
             }

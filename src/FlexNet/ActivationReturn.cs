@@ -43,7 +43,7 @@ namespace BrimerelFisher.Licensing.FlexNet
             // Zero means the native create failed; the description comes from the library's last
             // error.
             uint result = flxActAppReturnCreate(CommonLibrary.Handle, out var handle);
-            if (result == 0)
+            if (result == CommonLibrary.FlexFalse)
             {
                 throw new CreateActReturnException(appLibrary.GetLastErrorDescription());
             }
@@ -73,7 +73,7 @@ namespace BrimerelFisher.Licensing.FlexNet
         {
             // On failure the error out value is discarded in favour of the library's last error.
             uint result = flxActAppReturnSend(Handle, out var error);
-            if (result == 0)
+            if (result == CommonLibrary.FlexFalse)
             {
                 error = CommonLibrary.GetLastError();
                 // Operations errors are reported by their description text, with a fixed message
@@ -96,17 +96,17 @@ namespace BrimerelFisher.Licensing.FlexNet
             uint isConfig;
             // Nonzero isConfig is returned as true.
             uint result = flxActAppReturnRespProcess(Handle, response, out isConfig);
-            if (result == 0)
+            if (result == CommonLibrary.FlexFalse)
             {
                 throw new ProcessResponseException(CommonLibrary.GetLastErrorDescription());
             }
-            return isConfig != 0;
+            return isConfig != CommonLibrary.FlexFalse;
         }
 
         public string CreateRequest()
         {
             uint result = flxActAppReturnReqSet(Handle, out var reqXmlPtr);
-            if (result == 0)
+            if (result == CommonLibrary.FlexFalse)
             {
                 throw new CreateRequestException(CommonLibrary.GetLastErrorDescription());
             }

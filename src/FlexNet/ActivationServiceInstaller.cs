@@ -33,7 +33,7 @@ namespace BrimerelFisher.Licensing.FlexNet
 
                 // A failed call throws only for codes below 2001; codes from 2001 up do not stop
                 // the install.
-                if (!isInstalled && (int)lastError < 2001)
+                if (!isInstalled && lastError < InstallationCode.Upgraded)
                 {
                     throw new InstallException(lastError);
                 }

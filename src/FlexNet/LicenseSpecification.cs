@@ -51,7 +51,7 @@ namespace BrimerelFisher.Licensing.FlexNet
             : base(appLibrary, flxActCommonLicSpcDelete)
         {
             IntPtr handle;
-            if (flxActCommonLicSpcCreate(CommonLibrary.Handle, out handle) == 0)
+            if (flxActCommonLicSpcCreate(CommonLibrary.Handle, out handle) == CommonLibrary.FlexFalse)
             {
                 throw new CreateLicenseSpecException(CommonLibrary.GetLastErrorDescription());
             }
@@ -63,7 +63,7 @@ namespace BrimerelFisher.Licensing.FlexNet
 
         private void PopulateFromTrustedStorage()
         {
-            if (flxActCommonLicSpcPopulateFromTS(Handle) == 0)
+            if (flxActCommonLicSpcPopulateFromTS(Handle) == CommonLibrary.FlexFalse)
             {
                 throw new LicenseSpecPopulateFromTSException(CommonLibrary.GetLastErrorDescription());
             }
@@ -71,7 +71,7 @@ namespace BrimerelFisher.Licensing.FlexNet
 
         private void PopulateAllFromTrustedStorage()
         {
-            if (flxActCommonLicSpcPopulateAllFromTS(Handle) == 0)
+            if (flxActCommonLicSpcPopulateAllFromTS(Handle) == CommonLibrary.FlexFalse)
             {
                 throw new LicenseSpecPopulateAllFromTSException(CommonLibrary.GetLastErrorDescription());
             }

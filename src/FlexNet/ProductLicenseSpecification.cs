@@ -206,7 +206,7 @@ namespace BrimerelFisher.Licensing.FlexNet
 
             var ft = GetFulfillmentType();
 
-            if ((uint)ft > 7)
+            if (ft > FulfillmentType.PublisherOverdraftActivation)
             {
                 ft = FulfillmentType.Unknown;
             }

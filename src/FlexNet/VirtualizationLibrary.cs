@@ -19,7 +19,7 @@ namespace BrimerelFisher.Licensing.FlexNet
             uint isVirtual;
             var retVal = flxActCommonVirtualStatusGet(commonLibrary.Handle, out isVirtual);
 
-            if (retVal == 0u)
+            if (retVal == CommonLibrary.FlexFalse)
             {
                 // Let's get the error details from Flex
                 ActivationError activationError = commonLibrary.GetLastError();
@@ -27,7 +27,7 @@ namespace BrimerelFisher.Licensing.FlexNet
                 throw new VirtualizationLibraryException(activationError);
             }
 
-            return isVirtual != 0u;
+            return isVirtual != CommonLibrary.FlexFalse;
         }
 
         [DllImport("BrimerelFisher.Licensing.Interop.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl, EntryPoint = "flxActCommonVirtualStatusGet")]
