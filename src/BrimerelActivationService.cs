@@ -9,8 +9,8 @@ namespace BrimerelFisher.Licensing
 
         static BrimerelActivationService()
         {
-            InteropAssemblyLoader.Load("FNP_Act_Installer.dll", true);
-            InteropAssemblyLoader.Load("FnpCommsSoap.dll", true);
+            InteropAssemblyLoader.Load(InteropModuleNames.InstallerModuleName, true);
+            InteropAssemblyLoader.Load(InteropModuleNames.FnpCommsSoapModuleName, true);
         }
 
         public static void Install(ILoggerFacade logger = null)

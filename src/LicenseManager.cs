@@ -29,10 +29,10 @@ namespace BrimerelFisher.Licensing
         /// </summary>
         static LicenseManager()
         {
-            InteropAssemblyLoader.Load("FNP_Act_Installer.dll", true);
-            InteropAssemblyLoader.Load("FnpCommsSoap.dll", true);
-            InteropAssemblyLoader.Load("BrimerelFisher.Licensing.Interop.dll", true);
-            InteropAssemblyLoader.Load("BrimerelFisher.Licensing.Interop.libFNP.dll", true);
+            InteropAssemblyLoader.Load(InteropModuleNames.InstallerModuleName, true);
+            InteropAssemblyLoader.Load(InteropModuleNames.FnpCommsSoapModuleName, true);
+            InteropAssemblyLoader.Load(InteropModuleNames.ActivationModuleName, true);
+            InteropAssemblyLoader.Load(InteropModuleNames.ActivationLibFnpModuleName, true);
         }
 
         /// <summary>

@@ -45,10 +45,10 @@ namespace BrimerelFisher.Licensing
       // Ensure that our interop assembly is loaded from the same assembly as our own (i.e. our custom assembly probing).
       // This is necessary for assemblies that are loaded using Assembly.LoadFile (and thus not automatically resolved
       // by the runtime):      
-      InteropAssemblyLoader.Load("FNP_Act_Installer.dll", true);
-      InteropAssemblyLoader.Load("FnpCommsSoap.dll", true);
-      InteropAssemblyLoader.Load("BrimerelFisher.Licensing.Interop.dll", true);
-      InteropAssemblyLoader.Load("BrimerelFisher.Licensing.Interop.libFNP.dll", true);
+      InteropAssemblyLoader.Load(InteropModuleNames.InstallerModuleName, true);
+      InteropAssemblyLoader.Load(InteropModuleNames.FnpCommsSoapModuleName, true);
+      InteropAssemblyLoader.Load(InteropModuleNames.ActivationModuleName, true);
+      InteropAssemblyLoader.Load(InteropModuleNames.ActivationLibFnpModuleName, true);
     }
     #endregion        
 
@@ -91,10 +91,10 @@ namespace BrimerelFisher.Licensing
           _logger.LogDebug("Assembly={0}", assemblyName.FullName);
 
           var modules = InteropAssemblyLoader.GetModules(
-            "FNP_Act_Installer.dll",
-            "FnpCommsSoap.dll",
-            "BrimerelFisher.Licensing.Interop.dll",
-            "BrimerelFisher.Licensing.Interop.libFNP.dll");
+            InteropModuleNames.InstallerModuleName,
+            InteropModuleNames.FnpCommsSoapModuleName,
+            InteropModuleNames.ActivationModuleName,
+            InteropModuleNames.ActivationLibFnpModuleName);
           foreach(var module in modules)
           {
             _logger.LogDebug("{0}, Version={1}", module.FileName, module.FileVersionInfo.FileVersion);
